@@ -107,7 +107,7 @@ namespace CalveTix.Launcher
         /// <summary>Nach einer Wartezeit offene Berichte im Hintergrund senden.</summary>
         private void SendenSpaeter(TimeSpan warten, DateTime ab)
         {
-            if (!Einstellungen.Absturzberichte) return;
+            if (!Einstellungen.Absturzberichte || Programm.KeineBerichte) return;
             // Nur ein Sendevorgang gleichzeitig.
             if (Interlocked.CompareExchange(ref sendetGerade, 1, 0) != 0) return;
             Task.Run(() =>

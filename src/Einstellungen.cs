@@ -87,6 +87,25 @@ namespace CalveTix.Launcher
             set { Schreiben("Absturzberichte", value); }
         }
 
+        // Automatisch auf Launcher-Updates prüfen (Standard an)
+        public static bool AutoUpdatePruefen
+        {
+            get { return Lesen("AutoUpdatePruefen", true); }
+            set { Schreiben("AutoUpdatePruefen", value); }
+        }
+
+        // Zeitpunkt der letzten Update-Prüfung (UTC); DateTime.MinValue, solange keine war
+        public static DateTime LaPruefung
+        {
+            get
+            {
+                DateTime wert;
+                return DateTime.TryParse(TextLesen("LaPruefung"), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.RoundtripKind, out wert) ? wert.ToUniversalTime() : DateTime.MinValue;
+            }
+            set { TextSchreiben("LaPruefung", value.ToUniversalTime().ToString("o", System.Globalization.CultureInfo.InvariantCulture)); }
+        }
+
         // Einmaliger Hinweis schon gezeigt
         public static bool HinweisGezeigt
         {

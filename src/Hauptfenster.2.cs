@@ -429,7 +429,7 @@ namespace CalveTix.Launcher
             gruendlichKnopf = Stil.Klein("GRÜNDLICH", null, null);
             gruendlichKnopf.Margin = new Thickness(8, 0, 0, 0);
             gruendlichKnopf.ToolTip = "Ganzen data-Ordner von FiveM leeren";
-            gruendlichKnopf.Click += async delegate { await GruendlichLeeren(); };
+            gruendlichKnopf.Click += async delegate { await CacheLeeren(true); };
             knoepfe.Children.Add(gruendlichKnopf);
             Grid.SetColumn(knoepfe, 2);
             g.Children.Add(knoepfe);

@@ -37,7 +37,7 @@ namespace CalveTix.Launcher
             pruefen.VerticalAlignment = VerticalAlignment.Bottom;
             // Rechecking rebuilds every card through Anzeigen, so the buttons shown afterwards
             // match the new results.
-            pruefen.Click += async (s, e) => await StatusAktualisieren();
+            pruefen.Click += (s, e) => Aktualisieren();
             kopf.Children.Add(pruefen);
             stapel.Children.Add(kopf);
 
@@ -240,7 +240,7 @@ namespace CalveTix.Launcher
 
         /// <summary>Während etwas läuft: die Kennmarke wird orange und die Knöpfe verschwinden. Der Balken erscheint
         /// nur, wo ein Fortschritt da ist.</summary>
-        private void Beschaeftigt(Schritt s, string wort, string status, string detail, double fortschritt)
+        private void Beschaeftigt(Schritt s, string wort, string status, string detail, double fortschritt = -1)
         {
             ChipSetzen(s, "#FFB35C", wort);
             s.Knoepfe.Visibility = Visibility.Collapsed;
@@ -294,16 +294,15 @@ namespace CalveTix.Launcher
                     {
                         // Setup is refused while TeamSpeak is running, because the open program
                         // holds the file that setup writes.
-                        if (!ThemeInfo.TsIstZu())
+                        if (Pruefung.LaeuftTeamSpeak())
                         {
-                            Werkzeug.Info("TeamSpeak ist offen und gibt die Datei frei.\n\nSchließe TeamSpeak und klicke dann erneut „Neu einrichten“.", "TeamSpeak 3");
+                            Dialog.Hinweis(this, "TeamSpeak 3", "TeamSpeak ist offen und gibt die Datei frei.\n\nSchließe TeamSpeak und klicke dann erneut „Neu einrichten“.");
                             return;
                         }
-                        // Every action that changes something locks all buttons and always
-                        // rechecks in finally, even when it fails.
-                        Sperren(true);
+                        // Every action that changes something runs through Einzeln, which locks
+                        // all buttons, and always rechecks in finally, even when it fails.
                         try { await Einzeln(Ts3Einrichten); }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        finally { await StatusAktualisieren(); }
                     });
                 }
                 else if (exe == null)
@@ -311,9 +310,8 @@ namespace CalveTix.Launcher
                     Neben(s, Stil.Klein("TEAMSPEAK 3 INSTALLIEREN", s.Farbe,
                         "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"), async () =>
                     {
-                        Sperren(true);
                         try { await Einzeln(() => Ts3Installieren(true)); }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        finally { await StatusAktualisieren(); }
                     });
                     Neben(s, Stil.Klein("DOWNLOAD-SEITE"), () => Werkzeug.Oeffnen("https://www.teamspeak.com/de/downloads/"));
                 }
@@ -321,14 +319,13 @@ namespace CalveTix.Launcher
                 {
                     Neben(s, Stil.Klein("TEAMSPEAK EINRICHTEN", s.Farbe, "M12.5,7 A5.5,5.5 0 1 1 10.9,3.1 M11,0 L11,3.3 L7.7,3.3"), async () =>
                     {
-                        if (!ThemeInfo.TsIstZu())
+                        if (Pruefung.LaeuftTeamSpeak())
                         {
-                            Werkzeug.Info("TeamSpeak ist offen und gibt die Datei frei.\n\nSchließe TeamSpeak und klicke dann erneut „TeamSpeak einrichten“.", "TeamSpeak 3");
+                            Dialog.Hinweis(this, "TeamSpeak 3", "TeamSpeak ist offen und gibt die Datei frei.\n\nSchließe TeamSpeak und klicke dann erneut „TeamSpeak einrichten“.");
                             return;
                         }
-                        Sperren(true);
                         try { await Einzeln(Ts3Einrichten); }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        finally { await StatusAktualisieren(); }
                     });
                     Neben(s, Stil.Klein("TEAMSPEAK ÖFFNEN"), () => Werkzeug.UeberExplorer(exe));
                 }
@@ -338,39 +335,25 @@ namespace CalveTix.Launcher
                 if (stimmt)
                     Neben(s, Stil.Klein("NEU INSTALLIEREN"), async () =>
                     {
-                        Sperren(true);
-                        // The install runs only if SaltyNachholen reports success first; otherwise
-                        // the step ends with false.
-                        try { await Einzeln(async () => { if (await Updater.SaltyNachholen()) return await Updater.SaltyInstallieren("Wieder eingerichtet."); return false; }); }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        try { await Einzeln(SaltyInstallieren); }
+                        finally { await StatusAktualisieren(); }
                     });
                 else
                     Neben(s, Stil.Klein("SALTYCHAT 4.1.0 INSTALLIEREN", s.Farbe,
                         "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"), async () =>
                     {
-                        Sperren(true);
-                        try { await Einzeln(async () => { if (await Updater.SaltyNachholen()) return await Updater.SaltyInstallieren("Eingerichtet."); return false; }); }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        try { await Einzeln(SaltyInstallieren); }
+                        finally { await StatusAktualisieren(); }
                     });
             }
             else if (s == fivem)
             {
-                // A wrong file name takes priority over the ready state, so the rename button
-                // appears even when the rest would count as ready.
+                // A wrong name takes priority over the ready state, so the name button appears
+                // even when the rest would count as ready.
                 if (s.Ergebnis.NameFalsch)
                 {
                     Neben(s, Stil.Klein("NAMEN SETZEN", s.Farbe, "M12.5,7 A5.5,5.5 0 1 1 10.9,3.1 M11,0 L11,3.3 L7.7,3.3"),
-                        async () =>
-                    {
-                        if (Werkzeug.Frage("Heißt die FiveM-Datei „FiveM.exe“ statt „FiveM_GTAProcess.exe“, startet der\nLauncher das Spiel nicht.\n\nIch benenne sie um. Das änderst du jederzeit selbst zurück; dazu einmal\nmit der rechten Maustaste daraufklicken und „Umbenennen“ wählen.", "FiveM"))
-                        {
-                            try { Pruefung.FiveMNamenSetzen(); }
-                            catch (Exception ex) { Werkzeug.Info("Umbenennen geht gerade nicht:\n" + ex.Message, "FiveM"); }
-                        }
-                        // Runs whether the user agreed or not, so the card is refreshed either
-                        // way.
-                        await Einzeln(() => Task.FromResult(true));
-                    });
+                        async () => await Einzeln(NamenSetzen));
                     Neben(s, Stil.Klein("FIVEM ÖFFNEN"), () => Werkzeug.UeberExplorer(Pruefung.FiveMExe));
                 }
                 else if (stimmt) Neben(s, Stil.Klein("FIVEM ÖFFNEN"), () => Werkzeug.UeberExplorer(Pruefung.FiveMExe));
@@ -379,33 +362,8 @@ namespace CalveTix.Launcher
                     Neben(s, Stil.Klein("FIVEM INSTALLIEREN", s.Farbe, "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"),
                         async () =>
                     {
-                        Sperren(true);
-                        try
-                        {
-                            await Einzeln(async () =>
-                            {
-                                // When this check refuses, nothing is downloaded and only the
-                                // message is shown.
-                                if (!Updater.SternenInstallationErlaubt())
-                                {
-                                    Werkzeug.Info("Dieser FiveM-Klient ist älter als der Server. Er wird nicht angeboten; ein älterer Klient kann beim Anschluss abstürzen (Stern-TCP). Bitte mit FiveMPatcher.exe aktualisieren oder den Herunterlader auf fivem.net benutzen.", "CALVETIX");
-                                    return false;
-                                }
-                                try
-                                {
-                                    string pfad = await Herunterladen(s, CalveTix.Launcher.Url.FiveM,
-                                        System.IO.Path.Combine(CalveTix.Launcher.Server.Pfad, "FiveM.exe"), "FiveM");
-                                    // The downloaded file is started straight away; the result
-                                    // message tells the user to recheck once FiveM has put itself
-                                    // in place.
-                                    Process.Start(pfad, "");
-                                    Werkzeug.Info("FiveM.exe wurde gestartet und legt sich jetzt im Stammordner ab.\n\nSobald FiveM.exe erscheint, diese Prüfung noch einmal wiederholen; dann schreibt der Launcher es in den GTA-Ordner, damit es startet.", "CALVETIX");
-                                    return true;
-                                }
-                                catch { Werkzeug.Oeffnen("https://fivem.net/"); return false; }
-                            });
-                        }
-                        finally { Sperren(false); await StatusAktualisieren(); }
+                        try { await Einzeln(FiveMInstallieren); }
+                        finally { await StatusAktualisieren(); }
                     });
                     Neben(s, Stil.Klein("FIVEM.NET"), () => Werkzeug.Oeffnen("https://fivem.net/"));
                 }

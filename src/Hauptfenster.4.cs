@@ -122,7 +122,7 @@ namespace CalveTix.Launcher
         //  LAUNCHER-UPDATE (Live-Update)
         // ============================================================
 
-        private async void UpdateStarten(bool still)
+        private async void UpdateAusfuehren(bool still)
         {
             // The flag keeps a second click or a silent background trigger from starting a
             // parallel download. Every failure path below resets it, so a later attempt is
@@ -197,7 +197,7 @@ namespace CalveTix.Launcher
             await erstePruefung;
         }
 
-        private async void ZeigenUndSpielen()
+        public async void SpielenVonAussen()
         {
             Zeigen();
             // Playing waits for the first full check so it never starts with unchecked components.
@@ -205,7 +205,7 @@ namespace CalveTix.Launcher
             await Spielen();
         }
 
-        private async void ZeigenUndCacheLeeren()
+        public async void CacheVonAussen()
         {
             Zeigen();
             await CacheLeeren(false);

@@ -14,7 +14,7 @@ namespace CalveTix.Launcher
         }
 
         //Launcher mit dem Konto verbinden: Anmeldung im Browser, dann bis zu 5 Minuten auf die Bestätigung warten
-        private async Task KontoVerbinden()
+        private async Task MitDiscordVerbinden()
         {
             // A second click while a connect attempt is running does nothing; the flag stays set
             // for the whole wait.
@@ -72,7 +72,7 @@ namespace CalveTix.Launcher
         }
 
         //Den Namen im FiveM setzen – das geht nur, wenn FiveM geschlossen ist
-        private async Task<bool> NameInFiveMSetzen()
+        private async Task<bool> NamenSetzen()
         {
             string soll = Konto.SollName;
             // Without a target name nothing is closed or written, and the result is false.
@@ -150,7 +150,7 @@ namespace CalveTix.Launcher
 
         private async void AllesAutomatischAktualisieren()
         {
-            await AllesAutomatisch();
+            await AllesEinrichten();
         }
 
         //Status und Prüfungen gleichzeitig aktualisieren
@@ -189,11 +189,6 @@ namespace CalveTix.Launcher
             await Einzeln(new Func<Task<bool>>(Ts3Einrichten));
         }
 
-        private async void AVmenuInstallieren(object absender, RoutedEventArgs e)
-        {
-            await Einzeln(new Func<Task<bool>>(AVmenuInstallieren));
-        }
-
         private async void PackeAllesEin()
         {
             await Einzeln(new Func<Task<bool>>(SaltyInstallieren));
@@ -202,11 +197,6 @@ namespace CalveTix.Launcher
         private async void SaltyInstallieren(object absender, RoutedEventArgs e)
         {
             await Einzeln(new Func<Task<bool>>(SaltyInstallieren));
-        }
-
-        private async void ProgrammPacken(object absender, RoutedEventArgs e)
-        {
-            await Einzeln(new Func<Task<bool>>(ProgrammPacken));
         }
     }
 }

@@ -108,7 +108,7 @@ namespace CalveTix.Launcher
         }
 
         /// <summary>Holt den Serverstatus und zeigt ihn mit der aktuellen Spielerzahl.</summary>
-        private async Task Serverstand()
+        private async Task StatusAktualisieren()
         {
             var status = await Werkzeug.StatusHolen();
             if (!status.Online) {

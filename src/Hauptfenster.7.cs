@@ -10,7 +10,7 @@ namespace CalveTix.Launcher
 {
     partial class Hauptfenster : Window
     {
-        async Task<bool> TeamSpeakEinrichten()
+        async Task<bool> Ts3Einrichten()
         {
             var ts3Exe = Pruefung.Ts3Exe();
             if (ts3Exe == null)
@@ -48,7 +48,7 @@ namespace CalveTix.Launcher
             string nick = Konto.SollName;
             // The nickname is read on the UI thread before the background task starts, so the
             // worker only gets plain strings.
-            try { await Task.Run(() => Ts3Einrichtung.Einrichten(db, "ts.rp-server.example", nick)); }
+            try { await Task.Run(() => Ts3Einrichtung.Einrichten(db, Ts3Einrichtung.Adresse, nick)); }
             catch (Exception ex) { fehler = ex; }
             // The status is refreshed even after a failure, so the displayed state matches what is
             // actually on disk.
@@ -56,12 +56,12 @@ namespace CalveTix.Launcher
             if (fehler != null) { Dialog.Hinweis(this, "Einrichten fehlgeschlagen", "TeamSpeak konnte nicht eingerichtet werden: " + fehler.Message + " Deine Einstellungen sind unverändert (Sicherung: settings.db.vor-calvetix)."); return false; }
             var ergebnis = ts3.Ergebnis.Ts3;
             if (ergebnis != null && !ergebnis.Fertig)
-                Dialog.Hinweis(this, "Fast fertig", "Noch offen: " + ergebnis.Offen() + ". Das Lesezeichen kannst du in TeamSpeak auch selbst anlegen: Lesezeichen → Hinzufügen, Adresse ts.rp-server.example, „Beim Start verbinden“ anhaken.");
+                Dialog.Hinweis(this, "Fast fertig", "Noch offen: " + ergebnis.Offen() + ". Das Lesezeichen kannst du in TeamSpeak auch selbst anlegen: Lesezeichen → Hinzufügen, Adresse " + Ts3Einrichtung.Adresse + ", „Beim Start verbinden“ anhaken.");
             // A partly finished setup still returns false; only a green status counts as success.
             return ts3.Ergebnis.Stand == Ampel.Gruen;
         }
 
-        async Task<bool> SaltyChatInstalieren()
+        async Task<bool> SaltyInstallieren()
         {
             string ordner = Pruefung.Ts3Ordner();
             if (ordner == null) { Dialog.Hinweis(this, "Erst TeamSpeak 3", "SaltyChat ist ein Plugin für TeamSpeak 3. Installiere zuerst TeamSpeak 3 (Schritt 02)."); return false; }
@@ -99,7 +99,7 @@ namespace CalveTix.Launcher
             return gestartet && fivem.Ergebnis.Stand == Ampel.Gruen;
         }
 
-        async Task BeiSpielen()
+        async Task Spielen()
         {
             // Ignored while another step is running, so a second click cannot start everything
             // twice.
@@ -124,7 +124,7 @@ namespace CalveTix.Launcher
             // The 4 s pause gives TeamSpeak time to open before the game connects to the server.
             await Task.Delay(4000);
             hinweisText.Text = "Verbinde mit CALVETIX …";
-            Werkzeug.UeberExplorer("fivem://connect/rp-server.example");
+            Werkzeug.UeberExplorer("fivem://connect/calvetix.example");
             // Only when a watcher exists is it woken for ten minutes to follow the game start.
             if (Wache != null) Wache.Wecken(TimeSpan.FromMinutes(10));
             await Task.Delay(5000);

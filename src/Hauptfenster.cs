@@ -101,7 +101,8 @@ namespace CalveTix.Launcher
                 return;
             }
 
-            Loaded += async (s, e) => await Bereit();
+            Loaded += dm;
+            StateChanged += dn;
 
             var uhr = new Timer { Interval = TimeSpan.FromSeconds(60) };
             // The timer runs every 60 seconds. The update check runs on every tick, whether the
@@ -114,12 +115,15 @@ namespace CalveTix.Launcher
                 // LaPruefung.
                 if (Einstellungen.AutoUpdatePruefen && DateTime.UtcNow - Einstellungen.LaPruefung > TimeSpan.FromHours(20)
                     && await Update.DarfsLossenAsync())
-                    Update.Pruefen();
+                {
+                    UpdateInfo info = await Update.Pruefen();
+                    if (info != null) UpdateGefunden(info);
+                }
                 // Nur prüfen, wenn der Launcher offen steht und nichts läuft.
                 if (!IsVisible || WindowState == WindowState.Minimized || beschaeftigt) return;
                 // An error in the background check is swallowed so that it cannot break the timer
                 // tick.
-                try { await Ampel.LaufPruefung(); } catch (Exception) { }
+                try { await AllesPruefen(); } catch (Exception) { }
             };
             uhr.Start();
         }
@@ -237,6 +241,13 @@ namespace CalveTix.Launcher
             updatePille.ToolTip = updateDa.Hinweis.Length > 0 ? (object)updateDa.Hinweis : null;
             updateKnopf.Visibility = Visibility.Visible;
             updatePille.Visibility = Visibility.Visible;
+        }
+
+        // Ein bekanntes, noch nicht eingesetztes Update im sichtbaren Fenster anbieten; ohne eigene Anfrage.
+        Task UpdatePruefenAsync()
+        {
+            if (updateDa != null && IsVisible && WindowState != WindowState.Minimized) UpdatePilleZeigen();
+            return Task.CompletedTask;
         }
 
         FrameworkElement UpdateLeiste()
@@ -417,7 +428,7 @@ namespace CalveTix.Launcher
             knoepfe.Margin = new Thickness(0, 14, 0, 0);
             var cacheK = Stil.Klein("CACHE LEEREN", Stil.Verlauf(new[] { "#FF8A5C", "#FFB35C" }),
                 "M0.5,3 L13.5,3 M5,3 L5,0.8 L9,0.8 L9,3 M2,3 L3,14 L11,14 L12,3 M5.5,6 L5.8,11 M8.5,6 L8.2,11");
-            cacheK.Click += async (s2, e2) => await Cache();
+            cacheK.Click += (s2, e2) => ToastCacheLeeren();
             knoepfe.Children.Add(cacheK);
             var zu = Stil.Klein("SCHLIESSEN", null, null);
             zu.Margin = new Thickness(8, 0, 0, 0);
@@ -476,13 +487,9 @@ namespace CalveTix.Launcher
                 trennen.Height = 22;
                 trennen.Padding = new Thickness(9, 0, 9, 0);
                 trennen.ToolTip = "Verbindung zwischen Launcher und Discord-Konto lösen";
-                trennen.Click += (s, e) =>
-                {
-                    // Disconnecting clears the stored settings through Einstellungen.Loeschen,
-                    // then the view is rebuilt in its unlinked state.
-                    Einstellungen.Loeschen();
-                    KontoAnzeigen();
-                };
+                // Disconnecting asks first, forgets the token, rebuilds the view in its unlinked
+                // state and checks again.
+                trennen.Click += (s, e) => DiscordTrennen();
                 zeile.Children.Add(trennen);
                 box.Child = zeile;
                 kontoBereich.Children.Add(box);

@@ -18,7 +18,7 @@ namespace CalveTix.Launcher
         /// Leert den FiveM-Cache auf Wunsch. FiveM muss dafür zu sein, sonst sind die Dateien
         /// gesperrt. Also wird es zuerst geschlossen, nachdem gefragt wurde.
         /// </summary>
-        private async Task LeerenCache(bool gruendlich)
+        private async Task CacheLeeren(bool gruendlich = false)
         {
             if (beschaeftigt) return;
 
@@ -133,7 +133,7 @@ namespace CalveTix.Launcher
         /// <summary>
         /// Sichert ein Bild der gerade sichtbaren Seite und beendet danach das Programm.
         /// </summary>
-        private async void Vorschau()
+        private async void VorschauErstellen()
         {
             string pfad = Path.GetFullPath(Programm.VorschauPfad);
             try

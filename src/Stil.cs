@@ -438,7 +438,7 @@ namespace CalveTix.Launcher
             return (Style)Application.Current.Resources[name];
         }
 
-        public static Button Klein(string text, Brush hintergrund, string symbol)
+        public static Button Klein(string text, Brush hintergrund = null, string pfad = null)
         {
             Button b = new Button();
             b.Style = Vorlage("KnopfKlein");
@@ -451,9 +451,9 @@ namespace CalveTix.Launcher
             }
             StackPanel zeile = new StackPanel();
             zeile.Orientation = Orientation.Horizontal;
-            if (symbol != null)
+            if (pfad != null)
             {
-                Path soja = Symbol(symbol, Brushes.White, 1.6, false);
+                Path soja = Symbol(pfad, Brushes.White, 1.6, false);
                 soja.Margin = new Thickness(0, 0, 8, 0);
                 soja.Width = 14; soja.Height = 15;
                 zeile.Children.Add(soja);

@@ -66,6 +66,7 @@ namespace CalveTix.Launcher
                 {
                     // The control address passes the same scheme rule before any request is made.
                     if (!AdresseErlaubt(QuelleAdresse)) return null;
+                    Einstellungen.LaPruefung = DateTime.UtcNow;
                     Tls();
                     // Appends the running version as a query parameter, with & when the address
                     // already carries a query.
@@ -98,6 +99,12 @@ namespace CalveTix.Launcher
                 }
                 catch (Exception) { return null; }
             });
+        }
+
+        // Darf der Launcher sich selbst aktualisieren? Eine Kopie aus dem Paket aktualisiert Windows.
+        public static Task<bool> DarfsLossenAsync()
+        {
+            return Task.FromResult(!Paket.Aktiv);
         }
 
         // sehr kleiner Leser für die flache Steuer-Datei (kein Bibliotheks-Stopfen)

@@ -120,8 +120,6 @@ namespace CalveTix.Launcher
             try { speicher = Arbeitsspeicher(); } catch (Exception) { speicher = "unbekannt"; }
             text.AppendLine("Grafikkarte: " + grafik);
             text.AppendLine("Arbeitsspeicher: " + speicher);
-            text.AppendLine("Launcher: " + Programm.Version);
-            text.AppendLine("Log: " + (log != null ? Path.GetFileName(log) : "keins"));
             text.AppendLine("Dump: " + Path.GetFileName(dump));
 
             Directory.CreateDirectory(ordner);
@@ -153,11 +151,12 @@ namespace CalveTix.Launcher
             string logs = Path.Combine(Pruefung.FiveMApp, "logs");
             if (!Directory.Exists(logs)) return null;
             string danach = null, neuestes = null;
+            DateTime danachZeit = DateTime.MaxValue, neuesteZeit = DateTime.MinValue;
             foreach (string log in Directory.GetFiles(logs, "CitizenFX_log_*.log"))
             {
                 DateTime zeit = File.GetLastWriteTime(log);
-                if (neuestes == null || zeit > File.GetLastWriteTime(neuestes)) neuestes = log;
-                if (zeit >= dumpZeit && (danach == null || zeit < File.GetLastWriteTime(danach))) danach = log;
+                if (zeit >= neuesteZeit) { neuestes = log; neuesteZeit = zeit; }
+                if (zeit >= dumpZeit && zeit < danachZeit) { danach = log; danachZeit = zeit; }
             }
             return danach ?? neuestes;
         }

@@ -82,6 +82,7 @@ namespace CalveTix.Launcher
                     return 0;
                 }
                 else if (a == "--konto-quelle" && i + 1 < args.Length) Konto.BasisAdresse = args[++i];
+                else if (a == "--status-quelle" && i + 1 < args.Length) Werkzeug.StatusAdresse = args[++i];
                 else if (a == "--keine-berichte") KeineBerichte = true;
                 else if (a == "--update-test") UpdateTest = true;
                 else if (a == "--installordner" && i + 1 < args.Length) TestInstallOrdner = Path.GetFullPath(args[++i]);

@@ -83,6 +83,9 @@ namespace CalveTix.Launcher
 
         // ---------------------------------------------------------------------
         // Server-Status für den Startknopf — offline wird einmal wiederholt.
+        // "static", nicht "const": lässt sich zur Laufzeit umstellen.
+        public static string StatusAdresse = "https://shop.calvetix.example/shop/api/status";
+
         public static Task<ServerStatus> StatusHolen()
         {
             return Task.Run<ServerStatus>(delegate
@@ -99,7 +102,7 @@ namespace CalveTix.Launcher
             try
             {
                 Tls();
-                HttpWebRequest wr = (HttpWebRequest) WebRequest.Create("https://shop.calvetix.example/shop/api/status");
+                HttpWebRequest wr = (HttpWebRequest) WebRequest.Create(StatusAdresse);
                 wr.Timeout = 8000; wr.ReadWriteTimeout = 8000;
                 wr.UserAgent = "CalveTix-Launcher/1.3.2";
                 using (HttpWebResponse resp = (HttpWebResponse) wr.GetResponse())

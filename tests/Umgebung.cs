@@ -59,9 +59,9 @@ namespace CalveTix.Launcher.Tests
         }
 
         /// <summary>Den Ersatzserver aus stubs/ auf einem freien Port starten; endet mit dem Test.</summary>
-        protected string Server(string exe = null, string version = null)
+        protected string Server(string exe = null, string version = null, int? spieler = null, int max = 0)
         {
-            var server = new Ersatzserver(FreierPort(), Ordner("empfangen"), exe, version, "Testupdate");
+            var server = new Ersatzserver(FreierPort(), Ordner("empfangen"), exe, version, "Testupdate", spieler, max);
             server.Starten();
             aufraeumen.Add(server);
             return "http://127.0.0.1:" + server.Port;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CalveTix.Launcher.Tests
 {
-    /// <summary>FiveMs Cache leeren, und der Download, den die Installieren-Knöpfe nutzen.</summary>
+    /// <summary>FiveMs Cache leeren, der Download, den die Installieren-Knöpfe nutzen, und der Server-Status.</summary>
     public class WerkzeugTests : Umgebung
     {
         string FiveMAnlegen()
@@ -73,6 +73,25 @@ namespace CalveTix.Launcher.Tests
             await Assert.ThrowsAsync<WebException>(() => Werkzeug.Laden(basis + "/downloads/fehlt.exe", "fehlt.exe", null));
 
             Assert.False(File.Exists(Path.Combine(Werkzeug.TempOrdner, "fehlt.exe")));
+        }
+
+        [Fact]
+        public async Task StatusHolen_meldet_die_Spieler_und_offline_wenn_niemand_antwortet()
+        {
+            string standard = Werkzeug.StatusAdresse;
+            try
+            {
+                Werkzeug.StatusAdresse = Server(spieler: 20, max: 128) + Ersatzserver.StatusPfad;
+                ServerStatus s = await Werkzeug.StatusHolen();
+                Assert.True(s.Online);
+                Assert.Equal(20, s.Spieler);
+                Assert.Equal(128, s.Max);
+
+                Werkzeug.StatusAdresse = "http://127.0.0.1:" + FreierPort() + Ersatzserver.StatusPfad;
+                s = await Werkzeug.StatusHolen();
+                Assert.False(s.Online);
+            }
+            finally { Werkzeug.StatusAdresse = standard; }
         }
     }
 }

@@ -2,7 +2,8 @@
 // hier nicht zu haben sind, soweit der Launcher sie aufruft:
 //   - das Spielerkonto (UCP) samt Anmeldung; statt Discord ein schlichtes Formular (Konto.cs),
 //   - die Update-Quelle: Steuer-Datei launcher-version.json und die neue EXE (Update.cs),
-//   - den Empfänger der Absturzberichte (Absturz.ZielAdresse).
+//   - den Empfänger der Absturzberichte (Absturz.ZielAdresse),
+//   - den Status des Spielservers (Werkzeug.StatusAdresse): die Zahlen, mit denen er gestartet wurde.
 // Alles liegt im Speicher bzw. im angegebenen Ordner; nichts davon ist die Logik des echten Dienstes.
 using System;
 using System.Collections.Generic;
@@ -19,9 +20,12 @@ namespace CalveTix.Ersatz
     {
         public const string AbsturzPfad = "/api/launcher/absturz";
         public const string ExePfad = "/downloads/CALVETIX-Launcher.exe";
+        public const string StatusPfad = "/shop/api/status";
 
         readonly HttpListener lauscher = new HttpListener();
         readonly string berichtOrdner, exe, version, hinweis, sha256;
+        readonly int? spieler;
+        readonly int max;
         Thread faden;
 
         // Angemeldete Einmalcodes (Code → Discord-Name, Name in der Stadt) und ausgegebene Token.
@@ -32,13 +36,16 @@ namespace CalveTix.Ersatz
         public int Port { get; }
 
         /// <param name="exe">Die EXE, die als Update angeboten wird; null: keine Update-Quelle.</param>
-        public Ersatzserver(int port, string berichtOrdner, string exe, string version, string hinweis)
+        /// <param name="spieler">Spieler, die der Status meldet; null: kein Server-Status.</param>
+        public Ersatzserver(int port, string berichtOrdner, string exe, string version, string hinweis, int? spieler = null, int max = 0)
         {
             Port = port;
             this.berichtOrdner = berichtOrdner;
             this.exe = exe;
             this.version = version;
             this.hinweis = hinweis ?? "";
+            this.spieler = spieler;
+            this.max = max;
             if (exe != null)
                 using (var h = SHA256.Create())
                 using (var fs = File.OpenRead(exe))
@@ -136,6 +143,10 @@ namespace CalveTix.Ersatz
             else if (methode == "GET" && pfad == ExePfad && exe != null)
             {
                 Antwort(k, 200, "application/octet-stream", File.ReadAllBytes(exe));
+            }
+            else if (methode == "GET" && pfad == StatusPfad && spieler != null)
+            {
+                Antwort(k, 200, "application/json", "{\"online\": " + spieler + ", \"max\": " + max + "}");
             }
             else if (methode == "POST" && pfad == AbsturzPfad && berichtOrdner != null)
             {

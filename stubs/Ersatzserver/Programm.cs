@@ -1,5 +1,5 @@
-// STAND-IN, nicht der echte Dienst: startet den Ersatzserver für Spielerkonto, Update-Quelle und
-// Absturzberichte auf diesem Rechner (siehe Ersatzserver.cs und README).
+// STAND-IN, nicht der echte Dienst: startet den Ersatzserver für Spielerkonto, Update-Quelle,
+// Absturzberichte und Server-Status auf diesem Rechner (siehe Ersatzserver.cs und README).
 using System;
 using System.IO;
 using System.Threading;
@@ -13,6 +13,8 @@ namespace CalveTix.Ersatz
             int port = 8787;
             string berichte = Path.Combine(Path.GetTempPath(), "calvetix-berichte");
             string exe = null, version = null, hinweis = null;
+            int? spieler = null;
+            int max = 0;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i].ToLowerInvariant())
@@ -22,6 +24,8 @@ namespace CalveTix.Ersatz
                     case "--exe": exe = Path.GetFullPath(args[i + 1]); break;
                     case "--version": version = args[i + 1]; break;
                     case "--hinweis": hinweis = args[i + 1]; break;
+                    case "--spieler": spieler = int.Parse(args[i + 1]); break;
+                    case "--max": max = int.Parse(args[i + 1]); break;
                     default: Console.Error.WriteLine("Unbekannt: " + args[i]); return 2;
                 }
             }
@@ -31,7 +35,7 @@ namespace CalveTix.Ersatz
                 return 2;
             }
 
-            using (var server = new Ersatzserver(port, berichte, exe, version, hinweis))
+            using (var server = new Ersatzserver(port, berichte, exe, version, hinweis, spieler, max))
             {
                 server.Starten();
                 string basis = "http://127.0.0.1:" + port;
@@ -39,6 +43,7 @@ namespace CalveTix.Ersatz
                 Console.WriteLine("  Konto:   --konto-quelle " + basis);
                 if (exe != null) Console.WriteLine("  Update:  --update-quelle " + basis + "/launcher-version.json  (" + version + ")");
                 Console.WriteLine("  Berichte: --absturz-ziel " + basis + Ersatzserver.AbsturzPfad + "  → " + berichte);
+                if (spieler != null) Console.WriteLine("  Status:  --status-quelle " + basis + Ersatzserver.StatusPfad + "  (" + spieler + "/" + max + ")");
                 // Runs until the process is ended (Ctrl+C).
                 Thread.Sleep(Timeout.Infinite);
             }

@@ -205,18 +205,11 @@ namespace CalveTix.Launcher
 
         // ------------------------------------------------------------------ Senden
 
-        // Wie bei Konto: TLS 1.2 dazu, SSL 3 raus.
-        private static void Tls()
-        {
-            ServicePointManager.SecurityProtocol =
-                (ServicePointManager.SecurityProtocol & ~SecurityProtocolType.Ssl3) | SecurityProtocolType.Tls12;
-        }
-
         private static int Senden(string zip)
         {
             try
             {
-                Tls();
+                Werkzeug.Tls();
                 byte[] daten = File.ReadAllBytes(zip);
                 var req = (HttpWebRequest)WebRequest.Create(ZielAdresse);
                 req.Method = "POST";

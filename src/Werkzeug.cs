@@ -131,7 +131,7 @@ namespace CalveTix.Launcher
         }
 
         // ---------------------------------------------------------------------
-        private static void Tls()
+        internal static void Tls()
         {
             // s. Update.Tls — TLS 1.2 dazu, SSL 3 raus
             ServicePointManager.SecurityProtocol =

@@ -38,6 +38,7 @@ namespace CalveTix.Launcher
                         if (!p.WaitForExit(6000)) p.Kill();
                     }
                     catch (Exception) { }
+                    finally { p.Dispose(); }
                 }
             }
         }
@@ -182,7 +183,10 @@ namespace CalveTix.Launcher
             {
                 updateLaeuft = false;
                 if (!still)
+                {
+                    UpdatePilleZeigen();
                     Dialog.Hinweis(this, "Update fehlgeschlagen", "Die neue Version konnte nicht eingesetzt werden: " + ex.Message);
+                }
                 return;
             }
 

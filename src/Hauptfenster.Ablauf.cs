@@ -85,21 +85,20 @@ namespace CalveTix.Launcher
             }
             BereitschaftZeigen();
 
-            List<Task> alleExe = new List<Task>();
+            List<Task> pruefungen = new List<Task>();
             foreach (var s in schritte) {
                 // All checks start before any is awaited; each one updates its own row as soon as
                 // it finishes.
-                alleExe.Add(EinzelnPruefen(s));
+                pruefungen.Add(EinzelnPruefen(s));
             }
-            await Task.WhenAll(alleExe);
+            await Task.WhenAll(pruefungen);
         }
 
         /// <summary>Prueft genau einen Schritt und haelt die Fussleiste aktuell.</summary>
         private async Task EinzelnPruefen(Schritt s)
         {
             // Die Pruefung laeuft im Hintergrund, damit das Fenster nicht anhaelt.
-            var pruefung = Task.Run<Ergebnis>(() => { try { return s.Pruefen(); } catch (Exception ex) { return new Ergebnis(Ampel.Orange, "Prüfung fehlgeschlagen", ex.Message, null); } });
-            var ergebnis = await pruefung;
+            var ergebnis = await Task.Run<Ergebnis>(() => { try { return s.Pruefen(); } catch (Exception ex) { return new Ergebnis(Ampel.Orange, "Prüfung fehlgeschlagen", ex.Message, null); } });
             // The continuation after await returns to the window thread, so updating the display
             // here is allowed.
             s.Ergebnis = ergebnis;

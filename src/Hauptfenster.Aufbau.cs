@@ -372,7 +372,7 @@ namespace CalveTix.Launcher
             // Fill is set once for the first draw. The binding after it keeps the ring on the
             // dot's current Fill, so a change in status colour updates both.
             Ellipse v = new Ellipse { Width = 17, Height = 17, Fill = punkt.Fill, Opacity = 0.22 };
-            v.SetBinding(Shape_Fill, new System.Windows.Data.Binding("Fill") { Source = punkt });
+            v.SetBinding(Shape.FillProperty, new System.Windows.Data.Binding("Fill") { Source = punkt });
             return v;
         }
 

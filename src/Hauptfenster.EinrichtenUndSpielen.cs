@@ -118,9 +118,9 @@ namespace CalveTix.Launcher
             var merkenFarbe = hinweisText.Foreground;
             hinweisText.Text = "TeamSpeak wird geöffnet …";
             hinweisText.Foreground = Stil.Pinsel("#F6F4F8");
-            string etwas = Werkzeug.TeamSpeakOeffnen(Konto.SollName);
+            string verbindung = Werkzeug.TeamSpeakOeffnen(Konto.SollName);
 
-            Programm.TestLog("Jetzt spielen: " + etwas);
+            Programm.TestLog("Jetzt spielen: " + verbindung);
             // The 4 s pause gives TeamSpeak time to open before the game connects to the server.
             await Task.Delay(4000);
             hinweisText.Text = "Verbinde mit CALVETIX …";

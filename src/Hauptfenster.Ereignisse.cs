@@ -81,11 +81,9 @@ namespace CalveTix.Launcher
             BereitschaftZeigen();
         }
 
-        private static readonly System.Windows.DependencyProperty Shape_Fill = Shape.FillProperty;
+        private void VorschauGeladen(object s, RoutedEventArgs e) { VorschauErstellen(); }
 
-        private void dl(object s, RoutedEventArgs e) { VorschauErstellen(); }
-
-        private async void dm(object s, RoutedEventArgs e)
+        private async void Geladen(object s, RoutedEventArgs e)
         {
             AutostartFragen();
             Task status = StatusAktualisieren();
@@ -104,7 +102,7 @@ namespace CalveTix.Launcher
             ErsterStartHinweis();
         }
 
-        private async void dn(object s, EventArgs e)
+        private async void ZustandGeaendert(object s, EventArgs e)
         {
             // Status is refreshed only while the window can be seen, not when it is hidden or
             // minimized.
@@ -114,7 +112,7 @@ namespace CalveTix.Launcher
             }
         }
 
-        private Task<bool> ev() { return Ts3Installieren(true); }
+        private Task<bool> Ts3InstallierenUndEinrichten() { return Ts3Installieren(true); }
 
         public static readonly string[] AutostartKnoepfe = new string[] { "JA, MIT WINDOWS STARTEN", "NEIN" };
 

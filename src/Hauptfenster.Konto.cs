@@ -148,7 +148,7 @@ namespace CalveTix.Launcher
             return true;
         }
 
-        private async void AllesAutomatischAktualisieren()
+        private async void AllesAutomatischEinrichten()
         {
             await AllesEinrichten();
         }
@@ -174,29 +174,29 @@ namespace CalveTix.Launcher
             await CacheLeeren(false);
         }
 
-        private async void GtaVAufraeumen(object absender, RoutedEventArgs e)
+        private async void GruendlichLeeren(object absender, RoutedEventArgs e)
         {
             await CacheLeeren(true);
         }
 
-        private async void TS3Einrichten()
+        private async void Ts3EinrichtenEinzeln()
         {
-            await Einzeln(new Func<Task<bool>>(Ts3Einrichten));
+            await Einzeln(Ts3Einrichten);
         }
 
         private async void Ts3EinrichtenKlick(object absender, RoutedEventArgs e)
         {
-            await Einzeln(new Func<Task<bool>>(Ts3Einrichten));
+            await Einzeln(Ts3Einrichten);
         }
 
-        private async void PackeAllesEin()
+        private async void SaltyInstallierenEinzeln()
         {
-            await Einzeln(new Func<Task<bool>>(SaltyInstallieren));
+            await Einzeln(SaltyInstallieren);
         }
 
         private async void SaltyInstallieren(object absender, RoutedEventArgs e)
         {
-            await Einzeln(new Func<Task<bool>>(SaltyInstallieren));
+            await Einzeln(SaltyInstallieren);
         }
     }
 }

@@ -62,10 +62,10 @@ namespace CalveTix.Launcher
             var karte = new Border { CornerRadius = new CornerRadius(14), BorderBrush = Stil.Pinsel("#1FFFFFFF"),
                 BorderThickness = new Thickness(1), Padding = new Thickness(16, 12, 14, 12) };
             var innen = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0.4) };
-            Media.Color grun = Stil.Farbe(s.Farbe1);
+            Media.Color farbe1 = Stil.Farbe(s.Farbe1);
             // Alpha 48 of 255 gives a faint wash of the step's first colour at the left edge,
             // fading into the dark card colour by 42 percent of the width.
-            innen.GradientStops.Add(new GradientStop(Media.Color.FromArgb(48, grun.R, grun.G, grun.B), 0));
+            innen.GradientStops.Add(new GradientStop(Media.Color.FromArgb(48, farbe1.R, farbe1.G, farbe1.B), 0));
             innen.GradientStops.Add(new GradientStop(Stil.Farbe("#C7131218"), 0.42));
             innen.GradientStops.Add(new GradientStop(Stil.Farbe("#D1131218"), 1));
             karte.Background = innen;

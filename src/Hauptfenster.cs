@@ -101,8 +101,8 @@ namespace CalveTix.Launcher
                 return;
             }
 
-            Loaded += dm;
-            StateChanged += dn;
+            Loaded += Geladen;
+            StateChanged += ZustandGeaendert;
 
             var uhr = new Timer { Interval = TimeSpan.FromSeconds(60) };
             // The timer runs every 60 seconds. The update check runs on every tick, whether the
@@ -238,7 +238,7 @@ namespace CalveTix.Launcher
             updateText.Text = "Update auf " + updateDa.Version + " verfügbar" +
                               (updateDa.Hinweis.Length > 0 ? " · " + updateDa.Hinweis : "");
             // The tooltip is set only when there is a note; null removes it.
-            updatePille.ToolTip = updateDa.Hinweis.Length > 0 ? (object)updateDa.Hinweis : null;
+            updatePille.ToolTip = updateDa.Hinweis.Length > 0 ? updateDa.Hinweis : null;
             updateKnopf.Visibility = Visibility.Visible;
             updatePille.Visibility = Visibility.Visible;
         }

@@ -271,10 +271,10 @@ namespace CalveTix.Launcher
         static System.Windows.Media.GlyphTypeface Schnitt(System.Windows.FontWeight gewicht)
         {
             // The cache key is the weight's text form, so each weight is looked up at most once.
-            string lpName = gewicht.ToString();
-            System.Windows.Media.GlyphTypeface lpHit;
-            if (schnitte.TryGetValue(lpName, out lpHit)) return lpHit;
-            lpHit = null;
+            string schluessel = gewicht.ToString();
+            System.Windows.Media.GlyphTypeface treffer;
+            if (schnitte.TryGetValue(schluessel, out treffer)) return treffer;
+            treffer = null;
             System.Collections.Generic.List<System.Windows.Media.Typeface> kandidaten
                 = new System.Collections.Generic.List<System.Windows.Media.Typeface>();
             // For Black the dedicated family is tried first, then plain Segoe UI with the Black
@@ -284,13 +284,13 @@ namespace CalveTix.Launcher
                     System.Windows.FontStyles.Normal, System.Windows.FontWeights.Black, System.Windows.FontStretches.Normal));
             kandidaten.Add(new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI"),
                 System.Windows.FontStyles.Normal, gewicht, System.Windows.FontStretches.Normal));
-            System.Windows.Media.GlyphTypeface lpT;
+            System.Windows.Media.GlyphTypeface gefunden;
             foreach (System.Windows.Media.Typeface tf in kandidaten)
             {
-                if (tf.TryGetGlyphTypeface(out lpT)) { lpHit = lpT; break; }
+                if (tf.TryGetGlyphTypeface(out gefunden)) { treffer = gefunden; break; }
             }
-            schnitte[lpName] = lpHit;     // auch die Abwesenheit wird gemerkt
-            return lpHit;
+            schnitte[schluessel] = treffer;     // auch die Abwesenheit wird gemerkt
+            return treffer;
         }
 
         /// <summary>
@@ -385,14 +385,14 @@ namespace CalveTix.Launcher
             System.Windows.Shapes.Path pfad = new System.Windows.Shapes.Path();
             pfad.Data = geo;
             pfad.Fill = fuellung;
-            System.Windows.Controls.Canvas hoellet = new System.Windows.Controls.Canvas();
+            System.Windows.Controls.Canvas leinwand = new System.Windows.Controls.Canvas();
             // The Canvas does not measure its child, so its size has to be set here from the
             // measured text.
-            hoellet.Width = Math.Ceiling(breite);
-            hoellet.Height = Math.Ceiling(kappeTf);
-            hoellet.Children.Add(pfad);
-            hoellet.SnapsToDevicePixels = true;
-            return hoellet;
+            leinwand.Width = Math.Ceiling(breite);
+            leinwand.Height = Math.Ceiling(kappeTf);
+            leinwand.Children.Add(pfad);
+            leinwand.SnapsToDevicePixels = true;
+            return leinwand;
         }
 
         public static System.Windows.FrameworkElement Augenbraue(string text, string farbe)
@@ -453,14 +453,14 @@ namespace CalveTix.Launcher
             zeile.Orientation = Orientation.Horizontal;
             if (pfad != null)
             {
-                Path soja = Symbol(pfad, Brushes.White, 1.6, false);
-                soja.Margin = new Thickness(0, 0, 8, 0);
-                soja.Width = 14; soja.Height = 15;
-                zeile.Children.Add(soja);
+                Path zeichen = Symbol(pfad, Brushes.White, 1.6, false);
+                zeichen.Margin = new Thickness(0, 0, 8, 0);
+                zeichen.Width = 14; zeichen.Height = 15;
+                zeile.Children.Add(zeichen);
             }
-            FrameworkElement lpText = Schrift(text, 10.5, FontWeights.Bold, 0.1, Brushes.White);
-            lpText.VerticalAlignment = VerticalAlignment.Center;
-            zeile.Children.Add(lpText);
+            FrameworkElement beschriftung = Schrift(text, 10.5, FontWeights.Bold, 0.1, Brushes.White);
+            beschriftung.VerticalAlignment = VerticalAlignment.Center;
+            zeile.Children.Add(beschriftung);
             b.Content = zeile;
             return b;
         }

@@ -185,7 +185,7 @@ namespace CalveTix.Launcher
                 // This is the space left in the current block. Example: a length of 40000 gives
                 // 40000 % 32768 = 7232, so rest is 25536.
                 int rest = Block - (int)(start % Block);
-                int left = batchDaten.Length;
+                int uebrig = batchDaten.Length;
                 int off = 0;
                 bool erster = true;
                 do
@@ -193,15 +193,15 @@ namespace CalveTix.Launcher
                     // Tailpad < 7 Byte → Nullen bis Blockgrenze
                     if (rest < 7) { if (rest > 0) fs.Write(new byte[rest], 0, rest); rest = Block; }
                     int passt = rest - 7;
-                    int takt = Math.Min(passt, left);
-                    bool letzter = (takt == left);
+                    int stueck = Math.Min(passt, uebrig);
+                    bool letzter = (stueck == uebrig);
                     // Record types: 1 FULL when one record holds everything, otherwise 2 FIRST, 3
                     // MIDDLE and 4 LAST.
                     byte typ = erster && letzter ? (byte)1 : erster ? (byte)2 : letzter ? (byte)4 : (byte)3;
-                    SatzSchreiben(fs, typ, batchDaten, off, takt);
-                    off += takt; left -= takt; rest -= 7 + takt;
+                    SatzSchreiben(fs, typ, batchDaten, off, stueck);
+                    off += stueck; uebrig -= stueck; rest -= 7 + stueck;
                     erster = false;
-                } while (left > 0);
+                } while (uebrig > 0);
                 // Flush(true) pushes the data through to the disk before the method returns.
                 fs.Flush(true);
             }
@@ -212,11 +212,11 @@ namespace CalveTix.Launcher
         // Ein physischer Satz: maskierte CRC32C ueber Typ+Daten, Laenge (16 Bit), Typ, Daten
         private static void SatzSchreiben(Stream s, byte typ, byte[] daten, int off, int len)
         {
-            byte[] av = new byte[len + 1];
-            av[0] = typ;
-            Buffer.BlockCopy(daten, off, av, 1, len);
+            byte[] typUndDaten = new byte[len + 1];
+            typUndDaten[0] = typ;
+            Buffer.BlockCopy(daten, off, typUndDaten, 1, len);
             // The checksum covers the type byte and the payload, not the length.
-            uint crc = Maskieren(Crc32c(av, 0, av.Length));
+            uint crc = Maskieren(Crc32c(typUndDaten, 0, typUndDaten.Length));
             s.Write(BitConverter.GetBytes(crc), 0, 4);
             s.WriteByte((byte)(len & 0xFF));
             s.WriteByte((byte)((len >> 8) & 0xFF));
@@ -229,22 +229,22 @@ namespace CalveTix.Launcher
         {
             var erg = new List<KeyValuePair<byte[], byte[]>>();
             maxSeq = 0;
-            foreach (byte[] av in Saetze(d))
+            foreach (byte[] satz in Saetze(d))
             {
                 // Records shorter than the 12-byte batch header hold no operations and are
                 // skipped.
-                if (av.Length < 12) continue;
-                ulong seq = BitConverter.ToUInt64(av, 0);
-                uint anz = BitConverter.ToUInt32(av, 8);
+                if (satz.Length < 12) continue;
+                ulong seq = BitConverter.ToUInt64(satz, 0);
+                uint anz = BitConverter.ToUInt32(satz, 8);
                 // A batch of anz operations occupies sequences seq through seq+anz-1.
                 if (anz > 0 && seq + anz - 1 > maxSeq) maxSeq = seq + anz - 1;
                 int i = 12;
-                for (uint j = 0; j < anz && i < av.Length; j++)
+                for (uint j = 0; j < anz && i < satz.Length; j++)
                 {
-                    byte typ = av[i++];
-                    byte[] key = Teil(av, ref i);
+                    byte typ = satz[i++];
+                    byte[] key = Teil(satz, ref i);
                     // Only Put (type 1) carries a value. Deletes are returned with a null value.
-                    byte[] wert = (typ == 1) ? Teil(av, ref i) : null;
+                    byte[] wert = (typ == 1) ? Teil(satz, ref i) : null;
                     erg.Add(new KeyValuePair<byte[], byte[]>(key, wert));
                 }
             }
@@ -297,28 +297,28 @@ namespace CalveTix.Launcher
                 string current = File.ReadAllText(Path.Combine(ordner, "CURRENT")).Trim(); // "MANIFEST-000010\n"
                 string manifest = Path.Combine(ordner, current);
                 if (!File.Exists(manifest)) return 0;
-                foreach (byte[] av in Saetze(File.ReadAllBytes(manifest)))
+                foreach (byte[] satz in Saetze(File.ReadAllBytes(manifest)))
                 {
                     int p = 0;
-                    while (p < av.Length)
+                    while (p < satz.Length)
                     {
-                        ulong tag = Var(av, ref p);
+                        ulong tag = Var(satz, ref p);
                         switch (tag)
                         {
-                            case 1: Teil(av, ref p); break;      // Comparator
+                            case 1: Teil(satz, ref p); break;      // Comparator
                             case 2:                              // LogNumber
                             case 3:                              // NextFileNumber
-                            case 9: Var(av, ref p); break;       // PrevLogNumber
+                            case 9: Var(satz, ref p); break;       // PrevLogNumber
                             case 4:                              // LastSequence
-                                ulong s = Var(av, ref p);
+                                ulong s = Var(satz, ref p);
                                 if (s > max) max = s;
                                 break;
-                            case 5: Var(av, ref p); Teil(av, ref p); break; // CompactPointer
-                            case 6: Var(av, ref p); Var(av, ref p); break;  // DeletedFile
-                            case 7: Var(av, ref p); Var(av, ref p); Var(av, ref p); Teil(av, ref p); Teil(av, ref p); break; // NewFile
+                            case 5: Var(satz, ref p); Teil(satz, ref p); break; // CompactPointer
+                            case 6: Var(satz, ref p); Var(satz, ref p); break;  // DeletedFile
+                            case 7: Var(satz, ref p); Var(satz, ref p); Var(satz, ref p); Teil(satz, ref p); Teil(satz, ref p); break; // NewFile
                             // The length of an unknown tag is not known, so parsing cannot
                             // continue inside this record.
-                            default: p = av.Length; break;  // unbekannter Tag: Rest des Satzes verwerfen
+                            default: p = satz.Length; break;  // unbekannter Tag: Rest des Satzes verwerfen
                         }
                     }
                 }
@@ -350,7 +350,7 @@ namespace CalveTix.Launcher
             // This reads at most 10 bytes. Running out of data or exceeding 64 bits throws.
             for (int shift = 0; p < d.Length && shift < 64; shift += 7)
             {
-                byte b; b = d[p++];
+                byte b = d[p++];
                 erg |= (ulong)(b & 0x7F) << shift;
                 if ((b & 0x80) == 0) return erg;
             }

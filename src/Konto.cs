@@ -55,14 +55,14 @@ namespace CalveTix.Launcher
                 (ServicePointManager.SecurityProtocol & ~SecurityProtocolType.Ssl3) | SecurityProtocolType.Tls12;
         }
 
-        private sealed class KeyValuePairString
+        private sealed class Antwort
         {
             public readonly int Status;
             public readonly string Text;
-            public KeyValuePairString(int s, string t) { Status = s; Text = t; }
+            public Antwort(int s, string t) { Status = s; Text = t; }
         }
 
-        private static KeyValuePairString Anfrage(string methode, string pfad, string token)
+        private static Antwort Anfrage(string methode, string pfad, string token)
         {
             try
             {
@@ -81,23 +81,23 @@ namespace CalveTix.Launcher
 
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var leser = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                    return new KeyValuePairString((int)resp.StatusCode, leser.ReadToEnd());
+                    return new Antwort((int)resp.StatusCode, leser.ReadToEnd());
             }
             catch (WebException wex)
             {
                 var resp = wex.Response as HttpWebResponse;
                 // No response means a network failure, which is reported as status 0.
-                if (resp == null) return new KeyValuePairString(0, null);
+                if (resp == null) return new Antwort(0, null);
                 try
                 {
                     using (var leser = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                        return new KeyValuePairString((int)resp.StatusCode, leser.ReadToEnd());
+                        return new Antwort((int)resp.StatusCode, leser.ReadToEnd());
                 }
-                catch (Exception) { return new KeyValuePairString((int)resp.StatusCode, null); }
+                catch (Exception) { return new Antwort((int)resp.StatusCode, null); }
             }
             catch (Exception)
             {
-                return new KeyValuePairString(0, null);
+                return new Antwort(0, null);
             }
         }
 

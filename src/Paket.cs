@@ -80,8 +80,8 @@ namespace CalveTix.Launcher
         {
             // AsTask lives in the WindowsRuntime facade assembly; it is reached by reflection
             // because the Windows Runtime types themselves are only known at run time.
-            System.Reflection.Assembly mscorlib = System.Reflection.Assembly.Load("System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
-            Type erweiterung = mscorlib.GetType("System.WindowsRuntimeSystemExtensions", true);
+            System.Reflection.Assembly fassade = System.Reflection.Assembly.Load("System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+            Type erweiterung = fassade.GetType("System.WindowsRuntimeSystemExtensions", true);
             System.Reflection.MethodInfo asTask = null;
             foreach (var m in erweiterung.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
             {
@@ -121,9 +121,9 @@ namespace CalveTix.Launcher
             if (!Aktiv) return false;
             try
             {
-                Type anar = WinRT("Windows.ApplicationModel.AppInstance");
-                if (anar == null) return false;
-                object args = anar.GetMethod("GetActivatedEventArgs", Type.EmptyTypes).Invoke(null, null);
+                Type instanzTyp = WinRT("Windows.ApplicationModel.AppInstance");
+                if (instanzTyp == null) return false;
+                object args = instanzTyp.GetMethod("GetActivatedEventArgs", Type.EmptyTypes).Invoke(null, null);
                 if (args == null) return false;
                 Type ifc = WinRT("Windows.ApplicationModel.Activation.IActivatedEventArgs");
                 // Kind is read through the interface when it resolves, because the concrete

@@ -118,20 +118,20 @@ namespace CalveTix.Launcher
 
             // Remembers the first candidate folder that exists without GTA5.exe, so a partial
             // install yields Orange instead of Red.
-            string ordinner = null;
+            string ordnerOhneExe = null;
             foreach (var f in funde)
             {
                 try
                 {
                     if (File.Exists(Path.Combine(f.Value, "GTA5.exe")))
                         return new Ergebnis(Ampel.Gruen, "Gefunden über " + f.Key + " · Legacy-Version", f.Value.TrimEnd('\\'), f.Value);
-                    if (ordinner == null && Directory.Exists(f.Value)) ordinner = f.Value;
+                    if (ordnerOhneExe == null && Directory.Exists(f.Value)) ordnerOhneExe = f.Value;
                 }
                 catch { }
             }
-            if (ordinner != null)
+            if (ordnerOhneExe != null)
                 return new Ergebnis(Ampel.Orange, "Ordner gefunden, aber keine GTA5.exe",
-                    "FiveM braucht die Legacy-Version, nicht Enhanced. Im Launcher fertig installieren.", ordinner);
+                    "FiveM braucht die Legacy-Version, nicht Enhanced. Im Launcher fertig installieren.", ordnerOhneExe);
             return new Ergebnis(Ampel.Rot, "Nicht gefunden", "Kaufen oder installieren. FiveM braucht die Legacy-Version, nicht Enhanced.", null);
         }
 
@@ -302,17 +302,17 @@ namespace CalveTix.Launcher
         public static Ergebnis SaltyChat()
         {
             string ordner = Ts3Ordner();
-            var ordner2 = new List<string>();
+            var pluginOrdner = new List<string>();
             // The plugins folder under roaming app data is searched first, then the plugin folders
             // inside the install folder, which are only searched when TeamSpeak was found.
-            ordner2.Add(Path.Combine(Roaming, "TS3Client", "plugins"));
+            pluginOrdner.Add(Path.Combine(Roaming, "TS3Client", "plugins"));
             if (ordner != null)
             {
-                ordner2.Add(Path.Combine(ordner, "config", "plugins"));
-                ordner2.Add(Path.Combine(ordner, "plugins"));
+                pluginOrdner.Add(Path.Combine(ordner, "config", "plugins"));
+                pluginOrdner.Add(Path.Combine(ordner, "plugins"));
             }
             string dll = null;
-            foreach (var o in ordner2)
+            foreach (var o in pluginOrdner)
             {
                 try
                 {

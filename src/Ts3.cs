@@ -219,8 +219,8 @@ namespace CalveTix.Launcher
                 // the adresse argument, not the Adresse constant.
                 if (string.Equals(Host(ProtobufCodec.Text(element, 2)), Host(adresse), StringComparison.OrdinalIgnoreCase))
                 {
-                    bool geaendert2 = false;
-                    if (ProtobufCodec.Zahl(element, 14) != 1) { ProtobufCodec.ZahlSetzen(element, 14, 1); geaendert2 = true;
+                    bool geaendert = false;
+                    if (ProtobufCodec.Zahl(element, 14) != 1) { ProtobufCodec.ZahlSetzen(element, 14, 1); geaendert = true;
                         log.Add("ProtobufItems " + items[i].Key + " (Lesezeichen „" + ProtobufCodec.Text(element, 1) + "“): Beim Start verbinden = an"); }
                     // A null or empty nickname leaves the stored nickname as it is.
                     if (!string.IsNullOrEmpty(nickname) && ProtobufCodec.Text(element, 4) != nickname)
@@ -228,9 +228,9 @@ namespace CalveTix.Launcher
                         log.Add("ProtobufItems " + items[i].Key + " (Lesezeichen „" + ProtobufCodec.Text(element, 1) + "“): Nickname „"
                             + ProtobufCodec.Text(element, 4) + "“ → „" + nickname + "“");
                         ProtobufCodec.TextSetzen(element, 4, nickname);
-                        geaendert2 = true;
+                        geaendert = true;
                     }
-                    if (geaendert2)
+                    if (geaendert)
                     {
                         // The element is re-encoded into the outer field 16. Speichern then
                         // re-encodes the outer item.

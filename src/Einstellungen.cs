@@ -95,7 +95,7 @@ namespace CalveTix.Launcher
         }
 
         // Zeitpunkt der letzten Update-Prüfung (UTC); DateTime.MinValue, solange keine war
-        public static DateTime LaPruefung
+        public static DateTime LetztePruefung
         {
             get
             {

@@ -112,9 +112,9 @@ namespace CalveTix.Launcher
             {
                 await UpdatePruefenAsync();
                 // The automatic check runs at most about once every 20 hours, measured in UTC from
-                // LaPruefung.
-                if (Einstellungen.AutoUpdatePruefen && DateTime.UtcNow - Einstellungen.LaPruefung > TimeSpan.FromHours(20)
-                    && await Update.DarfsLossenAsync())
+                // LetztePruefung.
+                if (Einstellungen.AutoUpdatePruefen && DateTime.UtcNow - Einstellungen.LetztePruefung > TimeSpan.FromHours(20)
+                    && await Update.DarfSichAktualisierenAsync())
                 {
                     UpdateInfo info = await Update.Pruefen();
                     if (info != null) UpdateGefunden(info);

@@ -66,7 +66,7 @@ namespace CalveTix.Launcher
                 {
                     // The control address passes the same scheme rule before any request is made.
                     if (!AdresseErlaubt(QuelleAdresse)) return null;
-                    Einstellungen.LaPruefung = DateTime.UtcNow;
+                    Einstellungen.LetztePruefung = DateTime.UtcNow;
                     Tls();
                     // Appends the running version as a query parameter, with & when the address
                     // already carries a query.
@@ -102,7 +102,7 @@ namespace CalveTix.Launcher
         }
 
         // Darf der Launcher sich selbst aktualisieren? Eine Kopie aus dem Paket aktualisiert Windows.
-        public static Task<bool> DarfsLossenAsync()
+        public static Task<bool> DarfSichAktualisierenAsync()
         {
             return Task.FromResult(!Paket.Aktiv);
         }

@@ -34,7 +34,7 @@ namespace CalveTix.Launcher.Tests
 
             Assert.Equal("1.4.0", info.Version);
             Assert.Equal("Testupdate", info.Hinweis);
-            Assert.True(DateTime.UtcNow - Einstellungen.LaPruefung < TimeSpan.FromMinutes(1));
+            Assert.True(DateTime.UtcNow - Einstellungen.LetztePruefung < TimeSpan.FromMinutes(1));
             string datei = await Update.Laden(info, null);
             Assert.Equal(File.ReadAllBytes(neueExe), File.ReadAllBytes(datei));
         }

@@ -214,7 +214,7 @@ namespace CalveTix.Launcher
                 var req = (HttpWebRequest)WebRequest.Create(ZielAdresse);
                 req.Method = "POST";
                 req.ContentType = "application/zip";
-                req.UserAgent = "CALVETIX-Launcher/1.3.2";
+                req.UserAgent = "CALVETIX-Launcher/" + Programm.Version;
                 req.Timeout = 30000;
                 req.ReadWriteTimeout = 30000;
                 req.AllowAutoRedirect = false;

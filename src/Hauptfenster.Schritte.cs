@@ -173,7 +173,7 @@ namespace CalveTix.Launcher
             hinweis.VerticalAlignment = VerticalAlignment.Center;
             links.Children.Add(hinweis);
             zeile.Children.Add(links);
-            var unten = Stil.Zeile("TeamSpeak ts.stadtserver.example  ·  Launcher 1.3.2",
+            var unten = Stil.Zeile("TeamSpeak ts.stadtserver.example  ·  Launcher " + Programm.Version,
                 11.5, FontWeights.Normal, "#9E99AA");
             unten.VerticalAlignment = VerticalAlignment.Center;
             unten.HorizontalAlignment = HorizontalAlignment.Right;

@@ -71,7 +71,7 @@ namespace CalveTix.Launcher
                 req.Method = methode;
                 req.Timeout = 10000;
                 req.ReadWriteTimeout = 10000;
-                req.UserAgent = "CALVETIX-Launcher/1.3.2";
+                req.UserAgent = "CALVETIX-Launcher/" + Programm.Version;
                 // Weiterleitungen werden nicht befolgt.
                 req.AllowAutoRedirect = false;
                 if (token != null) req.Headers["X-Launcher-Token"] = token;

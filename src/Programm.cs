@@ -113,7 +113,7 @@ namespace CalveTix.Launcher
             // Autostart aus dem Paket braucht kein eigenes Argument.
             if (!Hintergrund && Paket.DurchAutostart()) Hintergrund = true;
 
-            TestLog("Main 1.3.2 aus " + EigenePfad + " · im Installordner: " + LaeuftAusInstallOrdner());
+            TestLog("Main " + Version + " aus " + EigenePfad + " · im Installordner: " + LaeuftAusInstallOrdner());
 
             if (jetztSpielen)
             {
@@ -135,7 +135,7 @@ namespace CalveTix.Launcher
             if (deinstallieren)
             {
                 // Start aus %TEMP%, damit der CALVETIX-Ordner wirklich weg kann.
-                try { File.AppendAllText(Path.Combine(Path.GetTempPath(), "CALVETIX-Launcher-deinstallieren.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 1.3.2 Start aus " + Environment.CurrentDirectory + Environment.NewLine); }
+                try { File.AppendAllText(Path.Combine(Path.GetTempPath(), "CALVETIX-Launcher-deinstallieren.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + Version + " Start aus " + Environment.CurrentDirectory + Environment.NewLine); }
                 catch (Exception) { }
                 // Leaving the install folder as the working directory would keep it locked and
                 // block its deletion.
@@ -177,7 +177,7 @@ namespace CalveTix.Launcher
                 }
             }
 
-            TestLog("Start 1.3.2 Argumente: " + string.Join(" ", args));
+            TestLog("Start " + Version + " Argumente: " + string.Join(" ", args));
             // Leftovers from an earlier update are cleared only for the copy-based install; the
             // package handles its own updates.
             if (!Paket.Aktiv) Update.AltAufraeumen();

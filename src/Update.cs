@@ -71,10 +71,10 @@ namespace CalveTix.Launcher
                     // Appends the running version as a query parameter, with & when the address
                     // already carries a query.
                     HttpWebRequest wr = (HttpWebRequest) WebRequest.Create(
-                        QuelleAdresse + (QuelleAdresse.Contains("?") ? "&" : "?") + "v=1.3.2");
+                        QuelleAdresse + (QuelleAdresse.Contains("?") ? "&" : "?") + "v=" + Programm.Version);
                     wr.Timeout = 15000;
                     wr.ReadWriteTimeout = 15000;
-                    wr.UserAgent = "CalveTix-Launcher/1.3.2";
+                    wr.UserAgent = "CalveTix-Launcher/" + Programm.Version;
                     // NoCacheNoStore keeps a cached older control file from being returned.
                     wr.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     string json;
@@ -95,7 +95,7 @@ namespace CalveTix.Launcher
                     // only the control address.
                     if (!AdresseErlaubt(info.Url)) return null;
                     // Only a strictly newer version is returned; an equal or older one gives null.
-                    return Vergleich(info.Version, "1.3.2") > 0 ? info : null;
+                    return Vergleich(info.Version, Programm.Version) > 0 ? info : null;
                 }
                 catch (Exception) { return null; }
             });
@@ -163,7 +163,7 @@ namespace CalveTix.Launcher
 
             using (WebClient w = new WebClient())
             {
-                w.Headers[HttpRequestHeader.UserAgent] = "CalveTix-Launcher/1.3.2";
+                w.Headers[HttpRequestHeader.UserAgent] = "CalveTix-Launcher/" + Programm.Version;
                 w.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e)
                 {
                     // Progress is reported only when the server sends a size.

@@ -104,7 +104,7 @@ namespace CalveTix.Launcher
                 Tls();
                 HttpWebRequest wr = (HttpWebRequest) WebRequest.Create(StatusAdresse);
                 wr.Timeout = 8000; wr.ReadWriteTimeout = 8000;
-                wr.UserAgent = "CalveTix-Launcher/1.3.2";
+                wr.UserAgent = "CalveTix-Launcher/" + Programm.Version;
                 using (HttpWebResponse resp = (HttpWebResponse) wr.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
                 {
@@ -149,7 +149,7 @@ namespace CalveTix.Launcher
 
             using (WebClient w = new WebClient())
             {
-                w.Headers[HttpRequestHeader.UserAgent] = "CalveTix-Launcher/1.3.2";
+                w.Headers[HttpRequestHeader.UserAgent] = "CalveTix-Launcher/" + Programm.Version;
                 w.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e)
                 {
                     if (fortschritt == null) return;

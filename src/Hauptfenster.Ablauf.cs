@@ -111,11 +111,11 @@ namespace CalveTix.Launcher
         {
             var status = await Werkzeug.StatusHolen();
             if (!status.Online) {
-                statusPunkt.Fill = Stil.Pinsel("#FF7A6B");
+                statusPunkt.Fill = Stil.Pinsel(Stil.Rot);
                 statusText.Text = "Server gerade offline";
                 return;
             }
-            statusPunkt.Fill = Stil.Pinsel("#7BD84A");
+            statusPunkt.Fill = Stil.Pinsel(Stil.Gruen);
             // Below 15 players the count is not shown, only that the server is online.
             statusText.Text = status.Spieler >= 15
                 ? status.Spieler + " gerade in der Stadt"

@@ -174,7 +174,7 @@ namespace CalveTix.Launcher
             schriftMarke.Margin = new Thickness(12, 0, 0, 0);
             schriftMarke.VerticalAlignment = VerticalAlignment.Center;
             marke.Children.Add(schriftMarke);
-            FrameworkElement schriftN = Stil.Schrift("LAUNCHER", 12, FontWeights.Bold, 0.16, Stil.Pinsel("#9E99AA"));
+            FrameworkElement schriftN = Stil.Schrift("LAUNCHER", 12, FontWeights.Bold, 0.16, Stil.Pinsel(Stil.TextDim));
             schriftN.Margin = new Thickness(9, 0, 0, 0);
             schriftN.VerticalAlignment = VerticalAlignment.Center;
             marke.Children.Add(schriftN);
@@ -188,12 +188,12 @@ namespace CalveTix.Launcher
             // This has to run after kontoBereich is assigned, because it fills that panel.
             KontoAnzeigen();
             Button min = new Button { Style = Stil.Vorlage("Fensterknopf"), Background = Stil.Pinsel("#14FFFFFF") };
-            min.Content = Stil.Symbol("M0,0 L11,0", Stil.Pinsel("#D8D4E0"), 1.4, false);
+            min.Content = Stil.Symbol(Stil.SymMinus, Stil.Pinsel("#D8D4E0"), 1.4, false);
             min.ToolTip = "Minimieren";
             min.Click += delegate { WindowState = WindowState.Minimized; };
             rechts.Children.Add(min);
             Button zu = new Button { Style = Stil.Vorlage("Fensterknopf"), Background = Stil.Pinsel("#CCE5484D") };
-            zu.Content = Stil.Symbol("M0,0 L10,10 M10,0 L0,10", Stil.Pinsel("#D8D4E0"), 1.4, false);
+            zu.Content = Stil.Symbol(Stil.SymKreuz, Stil.Pinsel("#D8D4E0"), 1.4, false);
             zu.ToolTip = "Schließen";
             zu.Click += delegate { Close(); };
             rechts.Children.Add(zu);
@@ -209,7 +209,7 @@ namespace CalveTix.Launcher
 
             // Hilfe und Links sitzen unten in der Spalte.
             StackPanel hilfe = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-            FrameworkElement hAug = Stil.Augenbraue("HILFE & LINKS", "#9E99AA");
+            FrameworkElement hAug = Stil.Augenbraue("HILFE & LINKS", Stil.TextDim);
             hAug.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             hilfe.Children.Add(hAug);
             // The -8 bottom margin cancels the 8 px bottom margin each chip carries, so the last
@@ -229,13 +229,13 @@ namespace CalveTix.Launcher
             Border pille = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Height = 34, CornerRadius = new CornerRadius(17), Background = Stil.Pinsel("#1AFFFFFF"), BorderBrush = Stil.Pinsel("#29FFFFFF"), BorderThickness = new Thickness(1), Padding = new Thickness(14, 0, 16, 0) };
             StackPanel zeile = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             Grid punktGrid = new Grid { Width = 18, Height = 18 };
-            statusPunkt = new Ellipse { Width = 9, Height = 9, Fill = Stil.Pinsel("#A8A3B3") };
+            statusPunkt = new Ellipse { Width = 9, Height = 9, Fill = Stil.Pinsel(Stil.Grau) };
             // The ring goes in before the dot so that it lies behind it. Both sit centred in the
             // 18 px cell.
             punktGrid.Children.Add(Ring(statusPunkt));
             punktGrid.Children.Add(statusPunkt);
             zeile.Children.Add(punktGrid);
-            statusText = Stil.Zeile("Serverstatus wird geladen …", 13, FontWeights.SemiBold, "#F6F4F8");
+            statusText = Stil.Zeile("Serverstatus wird geladen …", 13, FontWeights.SemiBold, Stil.Text);
             statusText.Margin = new Thickness(8, 0, 0, 1);
             statusText.VerticalAlignment = VerticalAlignment.Center;
             zeile.Children.Add(statusText);
@@ -247,7 +247,7 @@ namespace CalveTix.Launcher
             aug.Margin = new Thickness(0, 22, 0, 0);
             block.Children.Add(aug);
 
-            FrameworkElement t1 = Stil.Schrift("EIN KLICK", 58, FontWeights.Black, -0.035, Stil.Pinsel("#F6F4F8"));
+            FrameworkElement t1 = Stil.Schrift("EIN KLICK", 58, FontWeights.Black, -0.035, Stil.Pinsel(Stil.Text));
             t1.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             t1.Margin = new Thickness(-3, 18, 0, 0);
             block.Children.Add(t1);
@@ -268,11 +268,11 @@ namespace CalveTix.Launcher
             spielenKnopf = new Button { Style = Stil.Vorlage("KnopfVoll"), Height = 72, Width = 250, Padding = new Thickness(22, 0, 20, 0), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch };
             // The call sets letzteUnterzeile as a side effect. For this button it is overwritten
             // again by the next call, so the subline of the play button is not kept.
-            spielenKnopf.Content = ZweiZeilen("M1,0 L13,7.5 L1,15 Z", true, "JETZT SPIELEN", 17, "TeamSpeak, dann die Stadt", true, null);
+            spielenKnopf.Content = ZweiZeilen(Stil.SymSpielen, true, "JETZT SPIELEN", 17, "TeamSpeak, dann die Stadt", true, null);
             spielenKnopf.Click += async delegate { await Spielen(); };
             knoepfe.Children.Add(spielenKnopf);
             allesKnopf = new Button { Style = Stil.Vorlage("KnopfGlas"), Height = 72, Width = 226, Margin = new Thickness(12, 0, 0, 0), Padding = new Thickness(18, 0, 16, 0), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch };
-            allesKnopf.Content = ZweiZeilen("M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14", false, "ALLES AUTOMATISCH", 12.5, "Fehlendes einrichten", false, null);
+            allesKnopf.Content = ZweiZeilen(Stil.SymLaden, false, "ALLES AUTOMATISCH", 12.5, "Fehlendes einrichten", false, null);
             // This has to be read right after the ZweiZeilen call above. Any further ZweiZeilen
             // call in between would hand over the wrong subline.
             allesUnter = letzteUnterzeile;
@@ -282,9 +282,9 @@ namespace CalveTix.Launcher
 
             // Klein darunter ein Hinweis mit farbigem Punkt.
             StackPanel klein = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(2, 14, 0, 0) };
-            hinweisPunkt = new Ellipse { Width = 8, Height = 8, Fill = Stil.Pinsel("#A8A3B3"), VerticalAlignment = VerticalAlignment.Center };
+            hinweisPunkt = new Ellipse { Width = 8, Height = 8, Fill = Stil.Pinsel(Stil.Grau), VerticalAlignment = VerticalAlignment.Center };
             klein.Children.Add(hinweisPunkt);
-            hinweisText = Stil.Zeile("Wird geprüft …", 13, FontWeights.SemiBold, "#D0CCD8");
+            hinweisText = Stil.Zeile("Wird geprüft …", 13, FontWeights.SemiBold, Stil.TextGrau);
             hinweisText.Margin = new Thickness(10, 0, 0, 1);
             // Together with MaxWidth, long hints are cut to one line with an ellipsis instead of
             // growing the row.
@@ -297,11 +297,11 @@ namespace CalveTix.Launcher
 
             // Darunter der Befehl, mit dem man sich in FiveM von Hand verbindet.
             WrapPanel helfe = new WrapPanel { Margin = new Thickness(2, 12, 0, 0) };
-            TextBlock verbinden = Stil.Zeile("Klappt nicht? In FiveM", 12.5, FontWeights.Normal, "#9E99AA");
+            TextBlock verbinden = Stil.Zeile("Klappt nicht? In FiveM", 12.5, FontWeights.Normal, Stil.TextDim);
             verbinden.VerticalAlignment = VerticalAlignment.Center;
             helfe.Children.Add(verbinden);
             helfe.Children.Add(Code("F8", new Thickness(8, 0, 6, 0)));
-            TextBlock pfeil = Stil.Zeile("→", 12.5, FontWeights.Normal, "#9E99AA");
+            TextBlock pfeil = Stil.Zeile("→", 12.5, FontWeights.Normal, Stil.TextDim);
             pfeil.VerticalAlignment = VerticalAlignment.Center;
             helfe.Children.Add(pfeil);
             helfe.Children.Add(Code("connect calvetix.example", new Thickness(6, 0, 0, 0)));
@@ -346,7 +346,7 @@ namespace CalveTix.Launcher
 
             if (pfeil)
             {
-                Path p = Stil.Symbol("M0,0 L6,6 L0,12", Stil.Pinsel("#E6FFFFFF"), 2, false);
+                Path p = Stil.Symbol(Stil.SymPfeil, Stil.Pinsel("#E6FFFFFF"), 2, false);
                 p.Width = 8;
                 p.Height = 13;
                 Grid.SetColumn(p, 2);
@@ -401,7 +401,7 @@ namespace CalveTix.Launcher
             // The badge uses the same gradient as the clear button, which ties the icon to that
             // action.
             Border plakette = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(10), Background = Stil.Verlauf(new[] { "#FF8A5C", "#FFB35C" }) };
-            Path tonne = Stil.Symbol("M0.5,3 L13.5,3 M5,3 L5,0.8 L9,0.8 L9,3 M2,3 L3,14 L11,14 L12,3 M5.5,6 L5.8,11 M8.5,6 L8.2,11", Brushes.White, 1.6, false);
+            Path tonne = Stil.Symbol(Stil.SymEimer, Brushes.White, 1.6, false);
             tonne.Width = 14;
             tonne.Height = 15;
             tonne.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
@@ -414,7 +414,7 @@ namespace CalveTix.Launcher
             text.Children.Add(ueber);
             // The text wraps because the star column only gets the width left over by the badge
             // and the buttons.
-            TextBlock unter = Stil.Zeile("Hilft bei Ladeproblemen, Abstürzen und fehlenden Texturen", 12, FontWeights.Normal, "#D0CCD8");
+            TextBlock unter = Stil.Zeile("Hilft bei Ladeproblemen, Abstürzen und fehlenden Texturen", 12, FontWeights.Normal, Stil.TextGrau);
             unter.TextWrapping = TextWrapping.Wrap;
             unter.Margin = new Thickness(0, 6, 0, 0);
             text.Children.Add(unter);

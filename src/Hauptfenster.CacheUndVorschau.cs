@@ -102,7 +102,7 @@ namespace CalveTix.Launcher
             try
             {
                 hinweisText.Text = "Cache wird geleert …";
-                hinweisText.Foreground = Stil.Pinsel("#F6F4F8");
+                hinweisText.Foreground = Stil.Pinsel(Stil.Text);
 
                 bericht = await Werkzeug.CacheLeeren(gruendlich);
             }

@@ -117,7 +117,7 @@ namespace CalveTix.Launcher
             string merkenHinweis = hinweisText.Text;
             var merkenFarbe = hinweisText.Foreground;
             hinweisText.Text = "TeamSpeak wird geöffnet …";
-            hinweisText.Foreground = Stil.Pinsel("#F6F4F8");
+            hinweisText.Foreground = Stil.Pinsel(Stil.Text);
             string verbindung = Werkzeug.TeamSpeakOeffnen(Konto.SollName);
 
             Programm.TestLog("Jetzt spielen: " + verbindung);

@@ -25,13 +25,13 @@ namespace CalveTix.Launcher
             var augenbraue = Stil.Augenbraue("DEINE EINRICHTUNG", "#FF8A5C");
             augenbraue.HorizontalAlignment = HorizontalAlignment.Left;
             links.Children.Add(augenbraue);
-            var titel = Stil.Schrift("VIER SCHRITTE", 24, FontWeights.Black, -0.02, Stil.Pinsel("#F6F4F8"));
+            var titel = Stil.Schrift("VIER SCHRITTE", 24, FontWeights.Black, -0.02, Stil.Pinsel(Stil.Text));
             titel.HorizontalAlignment = HorizontalAlignment.Left;
             titel.Margin = new Thickness(0, 12, 0, 0);
             links.Children.Add(titel);
             kopf.Children.Add(links);
             // The path draws a circular arrow, the same icon the setup buttons further down use.
-            var pruefen = Stil.Klein("ERNEUT PRÜFEN", pfad: "M12.5,7 A5.5,5.5 0 1 1 10.9,3.1 M11,0 L11,3.3 L7.7,3.3");
+            var pruefen = Stil.Klein("ERNEUT PRÜFEN", pfad: Stil.SymNeu);
             pruefen.Height = 36;
             pruefen.HorizontalAlignment = HorizontalAlignment.Right;
             pruefen.VerticalAlignment = VerticalAlignment.Bottom;
@@ -87,12 +87,12 @@ namespace CalveTix.Launcher
             raster.Children.Add(nummer);
 
             var text = new StackPanel();
-            var name = Stil.Schrift(s.Name.ToUpper(), 15, FontWeights.Black, 0.02, Stil.Pinsel("#F6F4F8"));
+            var name = Stil.Schrift(s.Name.ToUpper(), 15, FontWeights.Black, 0.02, Stil.Pinsel(Stil.Text));
             name.HorizontalAlignment = HorizontalAlignment.Left;
             text.Children.Add(name);
             // Status, Detail and ChipText start empty; Anzeigen at the end of this method fills
             // them from the current result.
-            s.Status = Stil.Zeile("", 13, FontWeights.SemiBold, "#F6F4F8");
+            s.Status = Stil.Zeile("", 13, FontWeights.SemiBold, Stil.Text);
             s.Status.Margin = new Thickness(0, 6, 0, 0);
             s.Status.TextTrimming = TextTrimming.CharacterEllipsis;
             text.Children.Add(s.Status);
@@ -109,7 +109,7 @@ namespace CalveTix.Launcher
             var kennmarke = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             s.Punkt = new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center };
             kennmarke.Children.Add(s.Punkt);
-            s.ChipText = Stil.Zeile("", 10.5, FontWeights.Bold, "#F6F4F8");
+            s.ChipText = Stil.Zeile("", 10.5, FontWeights.Bold, Stil.Text);
             s.ChipText.Margin = new Thickness(7, 0, 0, 1);
             s.ChipText.VerticalAlignment = VerticalAlignment.Center;
             kennmarke.Children.Add(s.ChipText);
@@ -168,13 +168,13 @@ namespace CalveTix.Launcher
             berichteSchalter.Margin = new Thickness(20, 0, 0, 0);
             links.Children.Add(berichteSchalter);
             var hinweis = Stil.Zeile("Crash-Code, Systemdaten und Absturz-Dump gehen automatisch an das CALVETIX Team.", 11,
-                FontWeights.Normal, "#9E99AA");
+                FontWeights.Normal, Stil.TextDim);
             hinweis.Margin = new Thickness(14, 0, 0, 1);
             hinweis.VerticalAlignment = VerticalAlignment.Center;
             links.Children.Add(hinweis);
             zeile.Children.Add(links);
             var unten = Stil.Zeile("TeamSpeak ts.stadtserver.example  ·  Launcher " + Programm.Version,
-                11.5, FontWeights.Normal, "#9E99AA");
+                11.5, FontWeights.Normal, Stil.TextDim);
             unten.VerticalAlignment = VerticalAlignment.Center;
             unten.HorizontalAlignment = HorizontalAlignment.Right;
             zeile.Children.Add(unten);
@@ -187,10 +187,10 @@ namespace CalveTix.Launcher
         {
             switch (a)
             {
-                case Ampel.Gruen: return "#7BD84A";
-                case Ampel.Orange: return "#FFB35C";
-                case Ampel.Rot: return "#FF7A6B";
-                default: return "#A8A3B3";
+                case Ampel.Gruen: return Stil.Gruen;
+                case Ampel.Orange: return Stil.Orange;
+                case Ampel.Rot: return Stil.Rot;
+                default: return Stil.Grau;
             }
         }
 
@@ -227,7 +227,7 @@ namespace CalveTix.Launcher
             s.Status.Text = e.Text;
             // Only warning states colour the status line; ready and checking keep it in the normal
             // light text colour.
-            s.Status.Foreground = Stil.Pinsel(e.Stand == Ampel.Gruen || e.Stand == Ampel.Pruefe ? "#F6F4F8" : AmpelFarbe(e.Stand));
+            s.Status.Foreground = Stil.Pinsel(e.Stand == Ampel.Gruen || e.Stand == Ampel.Pruefe ? Stil.Text : AmpelFarbe(e.Stand));
             s.Detail.Text = e.Detail ?? "";
             // An empty or missing detail gets no tooltip, so hovering shows nothing rather than an
             // empty box.
@@ -242,10 +242,10 @@ namespace CalveTix.Launcher
         /// nur, wo ein Fortschritt da ist.</summary>
         private void Beschaeftigt(Schritt s, string wort, string status, string detail, double fortschritt = -1)
         {
-            ChipSetzen(s, "#FFB35C", wort);
+            ChipSetzen(s, Stil.Orange, wort);
             s.Knoepfe.Visibility = Visibility.Collapsed;
             s.Status.Text = status;
-            s.Status.Foreground = Stil.Pinsel("#F6F4F8");
+            s.Status.Foreground = Stil.Pinsel(Stil.Text);
             // A null detail leaves the previous detail line in place.
             if (detail != null) s.Detail.Text = detail;
             // A negative progress means no progress is known, so the bar stays hidden instead of
@@ -308,7 +308,7 @@ namespace CalveTix.Launcher
                 else if (exe == null)
                 {
                     Neben(s, Stil.Klein("TEAMSPEAK 3 INSTALLIEREN", s.Farbe,
-                        "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"), async () =>
+                        Stil.SymLaden), async () =>
                     {
                         try { await Einzeln(() => Ts3Installieren(true)); }
                         finally { await StatusAktualisieren(); }
@@ -317,7 +317,7 @@ namespace CalveTix.Launcher
                 }
                 else
                 {
-                    Neben(s, Stil.Klein("TEAMSPEAK EINRICHTEN", s.Farbe, "M12.5,7 A5.5,5.5 0 1 1 10.9,3.1 M11,0 L11,3.3 L7.7,3.3"), async () =>
+                    Neben(s, Stil.Klein("TEAMSPEAK EINRICHTEN", s.Farbe, Stil.SymNeu), async () =>
                     {
                         if (Pruefung.LaeuftTeamSpeak())
                         {
@@ -340,7 +340,7 @@ namespace CalveTix.Launcher
                     });
                 else
                     Neben(s, Stil.Klein("SALTYCHAT 4.1.0 INSTALLIEREN", s.Farbe,
-                        "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"), async () =>
+                        Stil.SymLaden), async () =>
                     {
                         try { await Einzeln(SaltyInstallieren); }
                         finally { await StatusAktualisieren(); }
@@ -352,14 +352,14 @@ namespace CalveTix.Launcher
                 // even when the rest would count as ready.
                 if (s.Ergebnis.NameFalsch)
                 {
-                    Neben(s, Stil.Klein("NAMEN SETZEN", s.Farbe, "M12.5,7 A5.5,5.5 0 1 1 10.9,3.1 M11,0 L11,3.3 L7.7,3.3"),
+                    Neben(s, Stil.Klein("NAMEN SETZEN", s.Farbe, Stil.SymNeu),
                         async () => await Einzeln(NamenSetzen));
                     Neben(s, Stil.Klein("FIVEM ÖFFNEN"), () => Werkzeug.UeberExplorer(Pruefung.FiveMExe));
                 }
                 else if (stimmt) Neben(s, Stil.Klein("FIVEM ÖFFNEN"), () => Werkzeug.UeberExplorer(Pruefung.FiveMExe));
                 else
                 {
-                    Neben(s, Stil.Klein("FIVEM INSTALLIEREN", s.Farbe, "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14"),
+                    Neben(s, Stil.Klein("FIVEM INSTALLIEREN", s.Farbe, Stil.SymLaden),
                         async () =>
                     {
                         try { await Einzeln(FiveMInstallieren); }
@@ -409,27 +409,27 @@ namespace CalveTix.Launcher
             foreach (Schritt s in schritte) if (s.Ergebnis.Stand == Ampel.Pruefe) prueft = true;
             if (prueft)
             {
-                hinweisPunkt.Fill = Stil.Pinsel("#A8A3B3");
+                hinweisPunkt.Fill = Stil.Pinsel(Stil.Grau);
                 hinweisText.Text = "Wird geprüft …";
-                hinweisText.Foreground = Stil.Pinsel("#D0CCD8");
+                hinweisText.Foreground = Stil.Pinsel(Stil.TextGrau);
             }
             else if (AllesBereit())
             {
-                hinweisPunkt.Fill = Stil.Pinsel("#7BD84A");
+                hinweisPunkt.Fill = Stil.Pinsel(Stil.Gruen);
                 hinweisText.Text = "Alles bereit. Ein Klick und du bist in der Stadt.";
-                hinweisText.Foreground = Stil.Pinsel("#7BD84A");
+                hinweisText.Foreground = Stil.Pinsel(Stil.Gruen);
                 // The play button is only dimmed here, never disabled, so it stays clickable while
                 // things are missing.
                 spielenKnopf.Opacity = 1.0;
             }
             else
             {
-                hinweisPunkt.Fill = Stil.Pinsel("#FFB35C");
+                hinweisPunkt.Fill = Stil.Pinsel(Stil.Orange);
                 string fehlt = "Noch offen: " + string.Join(", ", Fehlend()) + ".";
                 // The hint about "Alles automatisch" is added only when the list is short, at most
                 // 52 characters, so the line does not grow too long.
                 hinweisText.Text = fehlt.Length <= 52 ? fehlt + " „Alles automatisch“ hilft." : fehlt;
-                hinweisText.Foreground = Stil.Pinsel("#FFB35C");
+                hinweisText.Foreground = Stil.Pinsel(Stil.Orange);
                 spielenKnopf.Opacity = 0.6;
             }
         }

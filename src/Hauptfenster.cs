@@ -272,7 +272,7 @@ namespace CalveTix.Launcher
             var punkt = new Ellipse { Width = 8, Height = 8, Fill = Stil.Haupt, VerticalAlignment = VerticalAlignment.Center };
             grid.Children.Add(punkt);
 
-            updateText = Stil.Zeile("", 12.5, FontWeights.SemiBold, "#F6F4F8");
+            updateText = Stil.Zeile("", 12.5, FontWeights.SemiBold, Stil.Text);
             updateText.Margin = new Thickness(10, 0, 12, 1);
             updateText.VerticalAlignment = VerticalAlignment.Center;
             updateText.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -280,7 +280,7 @@ namespace CalveTix.Launcher
             grid.Children.Add(updateText);
 
             updateKnopf = Stil.Klein("JETZT AKTUALISIEREN", Stil.Haupt,
-                "M7,0 L7,10 M2.5,6 L7,10.5 L11.5,6 M0.5,14 L13.5,14");
+                Stil.SymLaden);
             updateKnopf.Height = 24;
             updateKnopf.Padding = new Thickness(10, 0, 10, 0);
             updateKnopf.Click += (s, e) => UpdateAusfuehren(false);
@@ -427,7 +427,7 @@ namespace CalveTix.Launcher
             knoepfe.Orientation = System.Windows.Controls.Orientation.Horizontal;
             knoepfe.Margin = new Thickness(0, 14, 0, 0);
             var cacheK = Stil.Klein("CACHE LEEREN", Stil.Verlauf(new[] { "#FF8A5C", "#FFB35C" }),
-                "M0.5,3 L13.5,3 M5,3 L5,0.8 L9,0.8 L9,3 M2,3 L3,14 L11,14 L12,3 M5.5,6 L5.8,11 M8.5,6 L8.2,11");
+                Stil.SymEimer);
             cacheK.Click += (s2, e2) => ToastCacheLeeren();
             knoepfe.Children.Add(cacheK);
             var zu = Stil.Klein("SCHLIESSEN", null, null);
@@ -476,7 +476,7 @@ namespace CalveTix.Launcher
                 var zeile = new StackPanel();
                 zeile.Orientation = System.Windows.Controls.Orientation.Horizontal;
                 zeile.VerticalAlignment = VerticalAlignment.Center;
-                var name = Stil.Zeile("Verbunden als " + (Konto.DiscordName ?? "…"), 12.5, FontWeights.SemiBold, "#F6F4F8");
+                var name = Stil.Zeile("Verbunden als " + (Konto.DiscordName ?? "…"), 12.5, FontWeights.SemiBold, Stil.Text);
                 name.VerticalAlignment = VerticalAlignment.Center;
                 name.Margin = new Thickness(0, 0, 10, 1);
                 name.MaxWidth = 210;

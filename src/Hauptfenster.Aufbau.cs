@@ -174,10 +174,10 @@ namespace CalveTix.Launcher
             schriftMarke.Margin = new Thickness(12, 0, 0, 0);
             schriftMarke.VerticalAlignment = VerticalAlignment.Center;
             marke.Children.Add(schriftMarke);
-            FrameworkElement schriftN = Stil.Schrift("LAUNCHER", 12, FontWeights.Bold, 0.16, Stil.Pinsel(Stil.TextDim));
-            schriftN.Margin = new Thickness(9, 0, 0, 0);
-            schriftN.VerticalAlignment = VerticalAlignment.Center;
-            marke.Children.Add(schriftN);
+            FrameworkElement schriftLauncher = Stil.Schrift("LAUNCHER", 12, FontWeights.Bold, 0.16, Stil.Pinsel(Stil.TextDim));
+            schriftLauncher.Margin = new Thickness(9, 0, 0, 0);
+            schriftLauncher.VerticalAlignment = VerticalAlignment.Center;
+            marke.Children.Add(schriftLauncher);
             leiste.Children.Add(marke);
             leiste.Children.Add(UpdateLeiste());
 
@@ -256,13 +256,13 @@ namespace CalveTix.Launcher
             t2.Margin = new Thickness(-3, 14, 0, 0);
             block.Children.Add(t2);
 
-            TextBlock zeile2 = Stil.Zeile("Prüft GTA V, TeamSpeak 3, SaltyChat und FiveM, richtet Fehlendes für dich ein und bringt dich mit einem Klick in die Stadt.", 15, FontWeights.Normal, "#D6D2DC");
-            zeile2.TextWrapping = TextWrapping.Wrap;
-            zeile2.LineHeight = 23;
-            zeile2.MaxWidth = 470;
-            zeile2.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            zeile2.Margin = new Thickness(0, 20, 0, 0);
-            block.Children.Add(zeile2);
+            TextBlock beschreibung = Stil.Zeile("Prüft GTA V, TeamSpeak 3, SaltyChat und FiveM, richtet Fehlendes für dich ein und bringt dich mit einem Klick in die Stadt.", 15, FontWeights.Normal, "#D6D2DC");
+            beschreibung.TextWrapping = TextWrapping.Wrap;
+            beschreibung.LineHeight = 23;
+            beschreibung.MaxWidth = 470;
+            beschreibung.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            beschreibung.Margin = new Thickness(0, 20, 0, 0);
+            block.Children.Add(beschreibung);
 
             StackPanel knoepfe = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 22, 0, 0) };
             spielenKnopf = new Button { Style = Stil.Vorlage("KnopfVoll"), Height = 72, Width = 250, Padding = new Thickness(22, 0, 20, 0), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch };

@@ -255,9 +255,9 @@ namespace CalveTix.Launcher
             {
                 // Both paths are normalised and trailing backslashes removed, then compared
                 // without case, because Windows paths ignore case.
-                string alsDir = Path.GetFullPath(Path.GetDirectoryName(EigenePfad)).TrimEnd('\\');
+                string eigenerOrdner = Path.GetFullPath(Path.GetDirectoryName(EigenePfad)).TrimEnd('\\');
                 string inst = Path.GetFullPath(InstallOrdner).TrimEnd('\\');
-                return string.Equals(alsDir, inst, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(eigenerOrdner, inst, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception) { return false; }
         }

@@ -67,7 +67,7 @@ namespace CalveTix.Launcher
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(kopie));
                 File.Copy(db, kopie, true);
-                using (var s3 = new SqliteDb(kopie, false)) Auswerten(s3, s);
+                using (var kopieDb = new SqliteDb(kopie, false)) Auswerten(kopieDb, s);
             }
             catch (Exception e) { s.Fehler = e.Message; }
             finally { try { File.Delete(kopie); } catch (Exception) { } }
